@@ -34,7 +34,8 @@ namespace InputMapperCerberusWhitelister
             //Make the service is stopped before uninstalling
             using (var task_controller = new ServiceController("InputMapper Cerberus Whitelister"))
             {
-                task_controller.Stop();  
+                if (task_controller.Status != ServiceControllerStatus.Stopped)
+                    task_controller.Stop();  
                 task_controller.WaitForStatus(ServiceControllerStatus.Stopped);
             }
         }
@@ -55,14 +56,16 @@ namespace InputMapperCerberusWhitelister
                 string accountName = @"NT AUTHORITY\SYSTEM";
 
 #pragma warning disable CS0168 // Die Variable ist deklariert, wird aber nie verwendet
-                var rk = Registry.ClassesRoot.OpenSubKey(@"CLSID\{D63B10C5-BB46-4990-A94F-E40B9D520160}");
-                var rs = new RegistrySecurity();
-                rk.GetAccessControl().AddAccessRule(new RegistryAccessRule(accountName, RegistryRights.FullControl, AccessControlType.Allow));
+                var rk = Registry.ClassesRoot.OpenSubKey(@"CLSID\{D63B10C5-BB46-4990-A94F-E40B9D520160}", RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.ReadPermissions | RegistryRights.ChangePermissions);
+                var rs = rk.GetAccessControl();
+                rs.AddAccessRule(new RegistryAccessRule(accountName, RegistryRights.FullControl, AccessControlType.Allow));
+                rk.SetAccessControl(rs);
                 rk.Close();
 
-                var rk2 = Registry.LocalMachine.OpenSubKey(@"Software\Classes\AppID\{9CA88EE3-ACB7-47C8-AFC4-AB702511C276}");
-                var rs2 = new RegistrySecurity();
-                rk2.GetAccessControl().AddAccessRule(new RegistryAccessRule(accountName, RegistryRights.FullControl, AccessControlType.Allow));
+                var rk2 = Registry.LocalMachine.OpenSubKey(@"Software\Classes\AppID\{9CA88EE3-ACB7-47C8-AFC4-AB702511C276}", RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.ReadPermissions | RegistryRights.ChangePermissions);
+                var rs2 = rk2.GetAccessControl();
+                rs2.AddAccessRule(new RegistryAccessRule(accountName, RegistryRights.FullControl, AccessControlType.Allow));
+                rk2.SetAccessControl(rs2);
                 rk2.Close();
 #pragma warning restore CS0168 // Die Variable ist deklariert, wird aber nie verwendet
             }
