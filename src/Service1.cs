@@ -105,7 +105,7 @@ namespace InputMapperCerberusWhitelister
                 // Add to HidGuardian Whitelist
                 try
                 {
-                    Microsoft.Win32.Registry.LocalMachine.CreateSubKey(String.Format(@"{0}\{1}", HidWhitelistRegistryKeyBase, pid));
+                    Microsoft.Win32.Registry.LocalMachine.CreateSubKey(String.Format(@"{0}\{1}", HidWhitelistRegistryKeyBase, pid)).Close();
                 }
                 catch (Exception ex)
                 {
@@ -118,7 +118,10 @@ namespace InputMapperCerberusWhitelister
         {
             String name = e.NewEvent.Properties["ProcessName"].Value.ToString().ToLower();
             int pid = Convert.ToInt32(e.NewEvent.Properties["ProcessID"].Value.ToString() ?? "0");
-            if (TrustedApplications.Contains(name) || Microsoft.Win32.Registry.LocalMachine.OpenSubKey(String.Format(@"{0}\{1}", HidWhitelistRegistryKeyBase, pid)) != null)
+            var key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(String.Format(@"{0}\{1}", HidWhitelistRegistryKeyBase, pid));
+            if (key != null)
+                key.Close();
+            if (TrustedApplications.Contains(name) || key != null)
             {
                 log.DebugFormat("Trusted application {0} at PID {1} exiting.", name, pid);
 
