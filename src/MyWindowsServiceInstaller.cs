@@ -32,20 +32,20 @@ namespace InputMapperCerberusWhitelister
         private void MyWindowsServiceInstaller_BeforeUninstall(object sender, System.Configuration.Install.InstallEventArgs e)
         {
             //Make the service is stopped before uninstalling
-            using (var task_controller = new ServiceController("InputMapper Cerberus Whitelister"))
+            using (var serviceController = new ServiceController("InputMapper Cerberus Whitelister"))
             {
-                if (task_controller.Status != ServiceControllerStatus.Stopped)
-                    task_controller.Stop();  
-                task_controller.WaitForStatus(ServiceControllerStatus.Stopped);
+                if (serviceController.Status != ServiceControllerStatus.Stopped)
+                    serviceController.Stop();  
+                serviceController.WaitForStatus(ServiceControllerStatus.Stopped);
             }
         }
 
         private void ServiceInstaller_AfterInstall(object sender, System.Configuration.Install.InstallEventArgs e)
         {
             RegistryPermissionsConfigurator();
-            using (var task_controller = new ServiceController("InputMapper Cerberus Whitelister"))
+            using (var serviceController = new ServiceController("InputMapper Cerberus Whitelister"))
             {
-                task_controller.Start();
+                serviceController.Start();
             }
         }
 
