@@ -20,7 +20,7 @@ namespace InputMapperCerberusWhitelister
             "inputmapper1.exe",
             "inputmapper2.exe"
         };
-        static NamedPipeServerStream s;
+        static NamedPipeServerStream pipeServer;
         static System.Management.ManagementEventWatcher startWatch;
         static System.Management.ManagementEventWatcher stopWatch;
         private System.ComponentModel.IContainer components;
@@ -47,8 +47,8 @@ namespace InputMapperCerberusWhitelister
             log.DebugFormat("Starting Service");
             log.DebugFormat("Starting Communication Pipe");
             isRunning = true;
-            s = new NamedPipeServerStream("InputMapperCerberusWhitelister", PipeDirection.In, 2);
-            new Action<NamedPipeServerStream>(callBack).BeginInvoke(s, (ar) => { }, null);
+            pipeServer = new NamedPipeServerStream("InputMapperCerberusWhitelister", PipeDirection.In, 2);
+            new Action<NamedPipeServerStream>(callBack).BeginInvoke(pipeServer, (ar) => { }, null);
 
             // Hook into Process Creation / Deletion Event
             log.DebugFormat("Hooking WMI");
@@ -88,8 +88,8 @@ namespace InputMapperCerberusWhitelister
             while (isRunning)
             {
                 pipe.WaitForConnection();
-                var stream = new StreamReader(pipe);
-                string result = stream.ReadToEnd();
+                var reader = new StreamReader(pipe);
+                reader.ReadToEnd();
                 pipe.Disconnect();
             }
         }
